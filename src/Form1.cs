@@ -462,12 +462,12 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		private int readsword()
 		{
 			int i = (int)((sbyte)(br[brpos++]) << 8);
-			i |= (int)((sbyte)(br[brpos++]));
+			i |= (int)(br[brpos++]);
 			return i;
 		}
 		private long readlong()
 		{
-			long l = readbyte() << 24;
+			long l = (long)readbyte() << 24;
 			l |= readbyte() << 16;
 			l |= readbyte() << 8;
 			l |= readbyte();
@@ -503,9 +503,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 					artsubaddr[j].Add(b);
 					cur += 4;
 				} while (b == 0 || (b & 0x800000) != 0);
-				// If the first usable address is not a multiple of 4 past the table start, cur
-				// never equals b and this loop runs off the end of the image.
-				while(cur != b)
+				while(cur < b)
 				{
 					c = readlong() & 0xFFFFFF;
 					artsubaddr[j].Add(c);
@@ -679,7 +677,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			width = (int)bitcycle(widemask);
 			height = (int)bitcycle(heightmask);
 			// Each run is a start and end x; equal values end the sprite. Run length is end minus
-			// start, so an end below the start would never reach zero.
+			// start, so an end below the start draws nothing.
 			while(true)
 			{
 				long temp = bitcycle(widemask);
@@ -690,7 +688,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 				cury = bitcycle(heightmask);
 				cury = cury & 0xFF;
 				curcol = temp & 0xFF;
-				while(lineend != 0)
+				while(lineend > 0)
 				{
 					// The colour equal to the base index is drawn with palette entry 0, which
 					// matches the panel's clear colour so it can be made transparent on save.

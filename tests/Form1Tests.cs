@@ -191,5 +191,31 @@ namespace Chaotix32XSideArtAndPaletteViewer.Tests
 			drawn(f, 1, 0, palette(f, 18));
 			drawn(f, 2, 0, palette(f, 19));
 		}
+
+		[Fact]
+		public void ReadingRulesEndTablesAndRunsAndKeepSigns()
+		{
+			byte[] rom = image();
+			w32(rom, 0xA0004, 0x060B1000);
+			w32(rom, 0xA0008, 0x060B2000);
+			w32(rom, 0xA000C, 0xFFFFFFFF);
+			// first usable address 2 bytes off a long boundary
+			w32(rom, 0xB1004, 0xB100A);
+			// right edge 136
+			rom[0xB0013] = 0x88;
+			// 4 x 2, a run at y 0 from x 3 back to 1, then one at y 1 from x 0 to 2 with colours 3, 5
+			w32(rom, 0xB2000, 0xB2010);
+			new byte[] {0, 0, 0x42, 0, 5, 0, 5, 0, 4, 0x20, 0x86, 0x10, 0x00, 0x41, 0x35}.CopyTo(rom, 0xB2010);
+			Form1 f = pick(rom, 0, 2);
+			Assert.Equal(144, field(f, "width"));
+			ListBox majoraddrs = (ListBox)field(f, "majoraddrs");
+			Assert.Equal(new object[] {"B0000", "B1000", "B2000"}, majoraddrs.Items.Cast<object>().ToArray());
+			majoraddrs.SelectedIndex = 1;
+			Assert.Equal(new object[] {"0", "B100A", "0"}, ((ListBox)field(f, "minoraddrs")).Items.Cast<object>().ToArray());
+			majoraddrs.SelectedIndex = 2;
+			drawn(f, 0, 1, palette(f, 3));
+			drawn(f, 1, 1, palette(f, 5));
+			drawn(f, 2, 0, ((Panel)field(f, "drawpanel")).BackColor);
+		}
 	}
 }
