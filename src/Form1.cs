@@ -620,7 +620,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			}
 			loadpallete(zonepalettes[0, 4], 60, 36, true);
 			loadpallete(zonepalettes[1, 4], 96, 32, true);
-			zonepalselect.SelectedIndex = timepalselect.SelectedIndex = 0;
+			timepalselect.SelectedIndex = zonepalselect.SelectedIndex = 0;
 			zonepalselect.Enabled = actpalselect.Enabled = timepalselect.Enabled = startingindex.Enabled = custom_n.Enabled = custom_addr.Enabled = true;
 			repalette();
 		}
@@ -817,13 +817,13 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		}
 
 		/// <summary>
-		/// Slot = zone * 8 + (act + 1) * 7 + time. Example: zone 1, act 2, time 3 gives 8 + 21 + 3
-		/// = 32.
+		/// Slot = zone * 28 + act * 4 + time. Example: zone 1, act 2, time 3 gives 28 + 8 + 3
+		/// = 39.
 		/// </summary>
 		private void LevelPalSelectionGroup_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			int x = zonepalselect.SelectedIndex * 8;
-			x += (int)(((int)(actpalselect.Value) + 1) * 7);
+			int x = zonepalselect.SelectedIndex * 28;
+			x += (int)(((int)(actpalselect.Value)) * 4);
 			x += timepalselect.SelectedIndex;
 			loadpallete(zonepalettes[0, x], 60, 36, true);
 			loadpallete(zonepalettes[1, x], 96, 32, true);
@@ -851,7 +851,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			Graphics.FromImage(b).DrawImage(drawpanel.BackgroundImage, new Point(0, 0));
 			// Panel back colour, used to clear the bitmap, becomes transparent in the saved file.
 			b.MakeTransparent(drawpanel.BackColor);
-			b.Save(saveimage.FileName);
+			b.Save(saveimage.FileName, saveimage.FilterIndex == 2 ? System.Drawing.Imaging.ImageFormat.Gif : System.Drawing.Imaging.ImageFormat.Png);
 		}
 
 		private void button2_Click(object sender, EventArgs e)
@@ -878,9 +878,9 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		{
 			if(e.KeyCode != Keys.Return)
 				return;
-			// The count is used as a number of colours, one word each, loaded from index 1 with no
+			// The count is a number of bytes, two to each colour, loaded from index 1 with no
 			// mirroring.
-			loadpallete(Convert.ToInt64(custom_addr.Text, 16), 1, Convert.ToInt32(custom_n.Text), false);
+			loadpallete(Convert.ToInt64(custom_addr.Text, 16), 1, Convert.ToInt32(custom_n.Text) / 2, false);
 			redraw();
 		}
 

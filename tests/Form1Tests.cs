@@ -217,5 +217,30 @@ namespace Chaotix32XSideArtAndPaletteViewer.Tests
 			drawn(f, 1, 1, palette(f, 5));
 			drawn(f, 2, 0, ((Panel)field(f, "drawpanel")).BackColor);
 		}
+
+		[Fact]
+		public void LevelChoicePicksZoneActAndTimeSlot()
+		{
+			Form1 f = open(image());
+			Assert.Equal(rgb(4, 0, 0), palette(f, 60));
+			Assert.Equal(rgb(4, 0, 31), palette(f, 96));
+			((ComboBox)field(f, "zonepalselect")).SelectedIndex = 1;
+			((NumericUpDown)field(f, "actpalselect")).Value = 2;
+			((ComboBox)field(f, "timepalselect")).SelectedIndex = 3;
+			Assert.Equal(rgb(7, 1, 0), palette(f, 95));
+			Assert.Equal(rgb(7, 1, 31), palette(f, 127));
+		}
+
+		[Fact]
+		public void CustomPaletteCountIsInBytes()
+		{
+			Form1 f = open(image());
+			((TextBox)field(f, "custom_n")).Text = "36";
+			((TextBox)field(f, "custom_addr")).Text = "22923E";
+			call(f, "custom_addr_KeyUp", null, new KeyEventArgs(Keys.Return));
+			Assert.Equal(rgb(0, 2, 0), palette(f, 1));
+			Assert.Equal(rgb(0, 1, 0), palette(f, 19));
+			Assert.Equal(Color.FromArgb(127, 8, 0, 0), palette(f, 129));
+		}
 	}
 }
