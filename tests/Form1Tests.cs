@@ -10,7 +10,6 @@ namespace Chaotix32XSideArtAndPaletteViewer.Tests
 {
 	public class Form1Tests
 	{
-		// 32X colours: red in bits 0-4, green in 5-9, blue in 10-14.
 		static void w16(byte[] rom, int a, int v)
 		{
 			rom[a] = (byte)(v >> 8);
@@ -25,10 +24,10 @@ namespace Chaotix32XSideArtAndPaletteViewer.Tests
 
 		static readonly int[] charaddrs = {0x22921A, 0x22923E, 0x22925C, 0x22927E, 0x2292A0, 0x2292BE, 0x2292DC};
 
-		// Shared colour k is red k + 1, character c (in address order, so
-		// each one's first words are its own) is green c + 1, level palette n of
-		// tree j is colour n plus blue 31 * j; the art table holds one sub-table
-		// with a zero, a bit-23 marker, an uncompressed and a compressed sprite.
+		// 32X colours hold red in bits 0-4, green in 5-9, blue in 10-14. Shared colour k is red k + 1,
+		// character c (in address order, so each one's first words are its own) is green c + 1, level
+		// palette n of tree j is colour n plus blue 31 * j; the art table holds one sub-table with a
+		// zero, a bit-23 marker, an uncompressed and a compressed sprite.
 		static byte[] image()
 		{
 			byte[] rom = new byte[0x230000];
