@@ -533,7 +533,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 				palg = paletteview.CreateGraphics();
 			for(i = 0; i < 256; i++)
 			{
-				palg.FillRectangle(new SolidBrush(palette[i]), x * 8, y * 8, 8, 8);
+				using(SolidBrush brush = new SolidBrush(palette[i]))
+					palg.FillRectangle(brush, x * 8, y * 8, 8, 8);
 				x++;
 				if(x >= 16)
 				{
@@ -694,7 +695,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 					// matches the panel's clear colour so it can be made transparent on save.
 					cstemp = bitcycle(unk3) + datumadd + (int)startingindex.Value;
 					cstemp = cstemp & 0xFF;
-					g.FillRectangle(new SolidBrush(cstemp == startingindex.Value ? palette[0] : palette[cstemp % 256]), (float)curcol, (float)cury, (float)1, (float)1);
+					using(SolidBrush brush = new SolidBrush(cstemp == startingindex.Value ? palette[0] : palette[cstemp % 256]))
+						g.FillRectangle(brush, (float)curcol, (float)cury, (float)1, (float)1);
 					curcol++;
 					lineend--;
 				}
@@ -728,7 +730,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 				{
 					int c = readbyte() + (int)startingindex.Value;
 					System.Diagnostics.Debug.WriteLine(c.ToString() + " " + (c % 256));
-					g.FillRectangle(new SolidBrush(c == startingindex.Value ? palette[0] : palette[c % 256]), (float)(x - left), (float)(y - top), (float)1, (float)1);
+					using(SolidBrush brush = new SolidBrush(c == startingindex.Value ? palette[0] : palette[c % 256]))
+						g.FillRectangle(brush, (float)(x - left), (float)(y - top), (float)1, (float)1);
 					x++;
 				}
 			}
@@ -847,11 +850,14 @@ namespace Chaotix32XSideArtAndPaletteViewer
 				return;
 			// Width and height come from the last drawn header; one is added so the far edge pixel
 			// is included.
-			Bitmap b = new Bitmap(width + 1, height + 1);
-			Graphics.FromImage(b).DrawImage(drawpanel.BackgroundImage, new Point(0, 0));
-			// Panel back colour, used to clear the bitmap, becomes transparent in the saved file.
-			b.MakeTransparent(drawpanel.BackColor);
-			b.Save(saveimage.FileName, saveimage.FilterIndex == 2 ? System.Drawing.Imaging.ImageFormat.Gif : System.Drawing.Imaging.ImageFormat.Png);
+			using(Bitmap b = new Bitmap(width + 1, height + 1))
+			{
+				using(Graphics bg = Graphics.FromImage(b))
+					bg.DrawImage(drawpanel.BackgroundImage, new Point(0, 0));
+				// Panel back colour, used to clear the bitmap, becomes transparent in the saved file.
+				b.MakeTransparent(drawpanel.BackColor);
+				b.Save(saveimage.FileName, saveimage.FilterIndex == 2 ? System.Drawing.Imaging.ImageFormat.Gif : System.Drawing.Imaging.ImageFormat.Png);
+			}
 		}
 
 		private void button2_Click(object sender, EventArgs e)
@@ -879,8 +885,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			if(e.KeyCode != Keys.Return)
 				return;
 			// The count is a number of bytes, two to each colour, loaded from index 1 with no
-			// mirroring.
-			loadpallete(Convert.ToInt64(custom_addr.Text, 16), 1, Convert.ToInt32(custom_n.Text) / 2, false);
+			// mirroring; colours past the palette's last entry are not loaded.
+			loadpallete(Convert.ToInt64(custom_addr.Text, 16), 1, Math.Min(Convert.ToInt32(custom_n.Text) / 2, 255), false);
 			redraw();
 		}
 
