@@ -554,14 +554,14 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		/// upper half of the palette tracks the lower half. The shared set at 6436 is reloaded
 		/// first so its mirror stays current whenever another set is loaded.
 		/// </summary>
-		private void loadpallete(long addr, int offset, int count, bool mirror)
+		private void loadpalette(long addr, int offset, int count, bool mirror)
 		{
 			int i;
 
 			if(mirror)
 			{
 				if(addr != 6436)
-					loadpallete(6436, 1, 18, true);
+					loadpalette(6436, 1, 18, true);
 			}
 			seekto(addr);
 			for(i = offset; i < offset + count; i++)
@@ -589,9 +589,9 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			p2palselect.SelectedIndex = 1;
 			p2palselect.Enabled = true;
 
-			loadpallete(6436, 1, 18, true);
-			loadpallete(charpalettes["Mighty"], 19, 18, true);
-			loadpallete(charpalettes["Knuckles"], 37, 18, true);
+			loadpalette(6436, 1, 18, true);
+			loadpalette(charpalettes["Mighty"], 19, 18, true);
+			loadpalette(charpalettes["Knuckles"], 37, 18, true);
 			
 			// Each of the two zone tables is a four-level pointer tree resolved in place: 8 zone
 			// pointers at stride 28, then 7 per zone at stride 4, then 4 per slot, then one final
@@ -619,8 +619,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 					zonepalettes[j, i] = convert68000addr(readlong());
 				}
 			}
-			loadpallete(zonepalettes[0, 4], 60, 36, true);
-			loadpallete(zonepalettes[1, 4], 96, 32, true);
+			loadpalette(zonepalettes[0, 4], 60, 36, true);
+			loadpalette(zonepalettes[1, 4], 96, 32, true);
 			timepalselect.SelectedIndex = zonepalselect.SelectedIndex = 0;
 			zonepalselect.Enabled = actpalselect.Enabled = timepalselect.Enabled = startingindex.Enabled = custom_n.Enabled = custom_addr.Enabled = true;
 			repalette();
@@ -809,13 +809,13 @@ namespace Chaotix32XSideArtAndPaletteViewer
 
 		private void p1palselect_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			loadpallete(charpalettes[(string)p1palselect.Items[p1palselect.SelectedIndex]], 19, 18, true);
+			loadpalette(charpalettes[(string)p1palselect.Items[p1palselect.SelectedIndex]], 19, 18, true);
 			redraw();
 		}
 
 		private void p2palselect_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			loadpallete(charpalettes[(string)p2palselect.Items[p2palselect.SelectedIndex]], 37, 18, true);
+			loadpalette(charpalettes[(string)p2palselect.Items[p2palselect.SelectedIndex]], 37, 18, true);
 			redraw();
 		}
 
@@ -828,8 +828,8 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			int x = zonepalselect.SelectedIndex * 28;
 			x += (int)(((int)(actpalselect.Value)) * 4);
 			x += timepalselect.SelectedIndex;
-			loadpallete(zonepalettes[0, x], 60, 36, true);
-			loadpallete(zonepalettes[1, x], 96, 32, true);
+			loadpalette(zonepalettes[0, x], 60, 36, true);
+			loadpalette(zonepalettes[1, x], 96, 32, true);
 			redraw();
 		}
 
@@ -886,7 +886,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 				return;
 			// The count is a number of bytes, two to each colour, loaded from index 1 with no
 			// mirroring; colours past the palette's last entry are not loaded.
-			loadpallete(Convert.ToInt64(custom_addr.Text, 16), 1, Math.Min(Convert.ToInt32(custom_n.Text) / 2, 255), false);
+			loadpalette(Convert.ToInt64(custom_addr.Text, 16), 1, Math.Min(Convert.ToInt32(custom_n.Text) / 2, 255), false);
 			redraw();
 		}
 
