@@ -430,7 +430,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		private Dictionary<string, long> charpalettes = new Dictionary<string, long>();
 		private long[,] zonepalettes = new long[2, 224];
 		private Graphics palg = null;
-		private long maxbits = 0;
+		private long bitsleft = 0;
 		private long datum = 0;
 		
 		public Form1()
@@ -628,7 +628,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 
 		/// <summary>
 		/// Reads count bits MSB-first from the byte stream, refilling one byte at a time into the
-		/// top of datum; maxbits and datum persist between calls, so callers must zero both before
+		/// top of datum; bitsleft and datum persist between calls, so callers must zero both before
 		/// starting a new stream.
 		/// </summary>
 		private long bitcycle(long count)
@@ -636,21 +636,21 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			long temp = 0, i, j = 0;
 			while(count != 0)
 			{
-				if(maxbits == 0)
+				if(bitsleft == 0)
 				{
 					datum = (long)readbyte() << 24;
-					maxbits = 8;
+					bitsleft = 8;
 				}
 				i = count;
-				if(count > maxbits)
-					i = maxbits;
+				if(count > bitsleft)
+					i = bitsleft;
 				count -= i;
 				for(; i != 0; i--)
 				{
 					j = (datum & 0x80000000) >> 31;
 					datum <<= 1;
 					temp = ((temp << 1) | j);
-					maxbits--;
+					bitsleft--;
 				}
 			}
 			return temp;
@@ -658,44 +658,44 @@ namespace Chaotix32XSideArtAndPaletteViewer
 
 		/// <summary>
 		/// The header byte at addr+2 is the format tag already checked by redraw, so reading starts
-		/// at addr+3. widemask and heightmask give the bit widths of x and y fields, unk3 the width
-		/// of each colour field.
+		/// at addr+3. widthbits and heightbits give the bit widths of x and y fields, colorbits the
+		/// width of each colour field.
 		/// </summary>
 		private void drawcompressed(long addr)
 		{
 			seekto(addr + 3);
-			maxbits = datum = 0;
-			long unk = readbyte();
-			long widemask = readbyte();
-			long zzunk = readbyte();
-			long heightmask = readbyte();
-			long datumadd = readbyte();
-			long unk3 = readbyte();
-			long cstemp;
-			long px, lineend;
+			bitsleft = datum = 0;
+			readbyte();
+			long widthbits = readbyte();
+			readbyte();
+			long heightbits = readbyte();
+			long coloradd = readbyte();
+			long colorbits = readbyte();
+			long c;
+			long lineend;
 			long curcol;
 			long cury;
-			width = (int)bitcycle(widemask);
-			height = (int)bitcycle(heightmask);
+			width = (int)bitcycle(widthbits);
+			height = (int)bitcycle(heightbits);
 			// Each run is a start and end x; equal values end the sprite. Run length is end minus
 			// start, so an end below the start draws nothing.
 			while(true)
 			{
-				long temp = bitcycle(widemask);
-				long temp2 = bitcycle(widemask);
-				if(temp == temp2)
+				long x = bitcycle(widthbits);
+				long xend = bitcycle(widthbits);
+				if(x == xend)
 					break;
-				lineend = temp2 - temp;
-				cury = bitcycle(heightmask);
+				lineend = xend - x;
+				cury = bitcycle(heightbits);
 				cury = cury & 0xFF;
-				curcol = temp & 0xFF;
+				curcol = x & 0xFF;
 				while(lineend > 0)
 				{
 					// The colour equal to the base index is drawn with palette entry 0, which
 					// matches the panel's clear colour so it can be made transparent on save.
-					cstemp = bitcycle(unk3) + datumadd + (int)startingindex.Value;
-					cstemp = cstemp & 0xFF;
-					using(SolidBrush brush = new SolidBrush(cstemp == startingindex.Value ? palette[0] : palette[cstemp % 256]))
+					c = bitcycle(colorbits) + coloradd + (int)startingindex.Value;
+					c = c & 0xFF;
+					using(SolidBrush brush = new SolidBrush(c == startingindex.Value ? palette[0] : palette[c % 256]))
 						g.FillRectangle(brush, (float)curcol, (float)cury, (float)1, (float)1);
 					curcol++;
 					lineend--;
