@@ -455,14 +455,14 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		}
 		private int readword()
 		{
-			int i = (int)(br[brpos++] << 8);
-			i |= (int)(br[brpos++]);
+			int i = br[brpos++] << 8;
+			i |= br[brpos++];
 			return i;
 		}
 		private int readsword()
 		{
-			int i = (int)((sbyte)(br[brpos++]) << 8);
-			i |= (int)(br[brpos++]);
+			int i = (sbyte)br[brpos++] << 8;
+			i |= br[brpos++];
 			return i;
 		}
 		private long readlong()
@@ -696,7 +696,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 					c = bitcycle(colorbits) + coloradd + (int)startingindex.Value;
 					c = c & 0xFF;
 					using(SolidBrush brush = new SolidBrush(c == startingindex.Value ? palette[0] : palette[c % 256]))
-						g.FillRectangle(brush, (float)curcol, (float)cury, (float)1, (float)1);
+						g.FillRectangle(brush, curcol, cury, 1, 1);
 					curcol++;
 					lineend--;
 				}
@@ -731,7 +731,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 					int c = readbyte() + (int)startingindex.Value;
 					System.Diagnostics.Debug.WriteLine(c.ToString() + " " + (c % 256));
 					using(SolidBrush brush = new SolidBrush(c == startingindex.Value ? palette[0] : palette[c % 256]))
-						g.FillRectangle(brush, (float)(x - left), (float)(y - top), (float)1, (float)1);
+						g.FillRectangle(brush, x - left, y - top, 1, 1);
 					x++;
 				}
 			}
@@ -826,7 +826,7 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		private void LevelPalSelectionGroup_SelectedIndexChanged(object sender, EventArgs e)
 		{
 			int x = zonepalselect.SelectedIndex * 28;
-			x += (int)(((int)(actpalselect.Value)) * 4);
+			x += (int)actpalselect.Value * 4;
 			x += timepalselect.SelectedIndex;
 			loadpalette(zonepalettes[0, x], 60, 36, true);
 			loadpalette(zonepalettes[1, x], 96, 32, true);
