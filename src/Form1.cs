@@ -752,9 +752,9 @@ namespace Chaotix32XSideArtAndPaletteViewer
 			}
 			// List entries are the addresses shown in hex, so the index is recovered by parsing
 			// the text back and searching the list.
-			int x = artaddr.IndexOf(Convert.ToInt64("0x" + majoraddrs.Items[majoraddrs.SelectedIndex], 16));
-			int y = artsubaddr[x].IndexOf(Convert.ToInt64("0x" + minoraddrs.Items[minoraddrs.SelectedIndex], 16));
-			long addr = artsubaddr[x][y];
+			int major = artaddr.IndexOf(Convert.ToInt64("0x" + majoraddrs.Items[majoraddrs.SelectedIndex], 16));
+			int minor = artsubaddr[major].IndexOf(Convert.ToInt64("0x" + minoraddrs.Items[minoraddrs.SelectedIndex], 16));
+			long addr = artsubaddr[major][minor];
 			// Zero and bit-23 entries are the table's leading markers rather than art, so they
 			// draw nothing.
 			if(addr == 0 || (addr & 0x800000) != 0)
@@ -794,9 +794,9 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		{
 			if(majoraddrs.SelectedIndex == -1)
 				return;
-			int x = artaddr.IndexOf(Convert.ToInt64("0x" + majoraddrs.Items[majoraddrs.SelectedIndex], 16));
+			int major = artaddr.IndexOf(Convert.ToInt64("0x" + majoraddrs.Items[majoraddrs.SelectedIndex], 16));
 			minoraddrs.Items.Clear();
-			foreach(long l in artsubaddr[x])
+			foreach(long l in artsubaddr[major])
 				minoraddrs.Items.Add(Convert.ToString(l, 16).ToUpper());
 			minoraddrs.SelectedIndex = 0;
 			redraw();
@@ -825,11 +825,11 @@ namespace Chaotix32XSideArtAndPaletteViewer
 		/// </summary>
 		private void LevelPalSelectionGroup_SelectedIndexChanged(object sender, EventArgs e)
 		{
-			int x = zonepalselect.SelectedIndex * 28;
-			x += (int)actpalselect.Value * 4;
-			x += timepalselect.SelectedIndex;
-			loadpalette(zonepalettes[0, x], 60, 36, true);
-			loadpalette(zonepalettes[1, x], 96, 32, true);
+			int slot = zonepalselect.SelectedIndex * 28;
+			slot += (int)actpalselect.Value * 4;
+			slot += timepalselect.SelectedIndex;
+			loadpalette(zonepalettes[0, slot], 60, 36, true);
+			loadpalette(zonepalettes[1, slot], 96, 32, true);
 			redraw();
 		}
 
